@@ -54,20 +54,6 @@ namespace TELMEVO.Notification.Orchestrator.Contracts
         public string Address { get; set; }
     }
 
-    // ===== ENTITY CONTEXT =====
-    public class EntityContextDto
-    {
-        public Dictionary<string, string> Parameters { get; init; } = new();
-
-        /// <summary>
-        /// Returns null for a missing key instead of throwing; TryGet is needed to tell a missing
-        /// key apart from one stored with a null value.
-        /// </summary>
-        public string Get(string key) => Parameters.GetValueOrDefault(key);
-
-        public bool TryGet(string key, out string value) => Parameters.TryGetValue(key, out value);
-    }
-
     // ===== RECIPIENT SCOPE POLICY =====
     public class RecipientScopePolicyDto
     {

@@ -91,7 +91,7 @@ public class AuditV2NotificationHandler : IEntityTypeNotificationHandler
             request,
             template,
             siteId: audit.SiteId,
-            auditId: audit.Id).ConfigureAwait(false);
+            recordId: audit.Id).ConfigureAwait(false);
 
         if (recipientUsers == null || recipientUsers.Count == 0)
         {

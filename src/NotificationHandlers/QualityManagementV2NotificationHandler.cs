@@ -62,7 +62,7 @@ public class QualityManagementV2NotificationHandler : IEntityTypeNotificationHan
 
         var recipientDetails = await _usersService.GetRecipientsWithDetailsAsync(
             messageId, orgId, request, template,
-            siteId: qualityManagement.SiteId, entityId: qualityManagement.Id).ConfigureAwait(false);
+            siteId: qualityManagement.SiteId, recordId: qualityManagement.Id).ConfigureAwait(false);
         // An empty result is a quiet no-op only when the request's recipient scope is restricted.
         // In every other case it is a permanent failure.
         if (recipientDetails == null || recipientDetails.Count == 0)

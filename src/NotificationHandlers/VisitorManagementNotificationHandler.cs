@@ -15,7 +15,6 @@ using TELMEVO.Notification.Orchestrator.Contracts;
 using TELMEVO.Notification.Orchestrator.Entities.Models;
 using TELMEVO.Notification.Orchestrator.Exceptions;
 using TELMEVO.Notification.Orchestrator.Helpers;
-using TELMEVO.Notification.Orchestrator.Logging;
 using TELMEVO.Notification.Orchestrator.NotificationHandlers.Interfaces;
 using TELMEVO.Notification.Orchestrator.Services;
 using TELMEVO.Notification.Orchestrator.Services.Interfaces;
@@ -103,7 +102,7 @@ public class VisitorManagementNotificationHandler : IEntityTypeNotificationHandl
             request,
             template,
             visitor.SiteId,
-            userId: visitor.Id).ConfigureAwait(false);
+            recordId: visitor.Id).ConfigureAwait(false);
         
         // Remove duplicate recipients by user ID
         recipientUsers = recipientUsers.DistinctBy(x => x.Id).ToList();
@@ -159,10 +158,10 @@ public class VisitorManagementNotificationHandler : IEntityTypeNotificationHandl
         // The resolver receives the values resolved so far, and its returned dictionary replaces
         // them for every recipient.
         variables = notificationVariableResolver.Resolve(
-            domainEntity: visitor,
+            notificationDto: visitor,
             template: template,
             request: request,
-            resolvedVariables: variables);
+            overrides: variables);
 
         // A null Metadata leaves both attachment values null. The same attachment values go on
         // every request built below.

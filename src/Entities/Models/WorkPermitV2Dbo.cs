@@ -82,4 +82,6 @@ public class WorkPermitV2Dbo
     /// Left null unless loaded with Include, so enumerating it without that throws.
     /// </summary>
     public ICollection<WorkPermitV2JobTypeDbo> JobTypes { get; set; } = null!;
+
+    public WorkPermitV2ChecksDbo? Checks { get; set; }
 }

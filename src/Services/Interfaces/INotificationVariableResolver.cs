@@ -9,13 +9,6 @@ using TELMEVO.Notification.Orchestrator.Entities.Models;
 
 namespace TELMEVO.Notification.Orchestrator.Services.Interfaces
 {
-    public interface INotificationVariableContributor
-    {
-        bool CanContribute(NotificationVariableResolverContext context);
-
-        void Contribute(NotificationVariableResolverContext context, IDictionary<string, string> variables);
-    }
-
     public interface INotificationVariableResolver
     {
         Dictionary<string, string> Resolve(NotificationVariableResolverContext context);
