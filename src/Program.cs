@@ -90,6 +90,7 @@ public static class Program
         services.AddScoped<IUsersService, UsersService>();
         services.AddScoped<IVisitorManagementService, VisitorManagementService>();
         services.AddScoped<IWorkPermitV2Service, WorkPermitV2Service>();
+        services.AddScoped<IQualityManagementV2Service, QualityManagementV2Service>();
         services.AddScoped<INotificationVariableResolver, NotificationVariableResolver>();
         services.AddScoped<INotificationVariableContributor, WorkPermitV2NotificationVariableContributor>();
 
@@ -107,6 +108,11 @@ public static class Program
         services.AddScoped<IUserDevicesRepository, UserDevicesRepository>();
         services.AddScoped<IUserPushNotificationHistoryRepository, UserPushNotificationHistoryRepository>();
         services.AddScoped<IVisitorManagementRepository, VisitorManagementRepository>();
+        services.AddScoped<IInspectionV2Repository, InspectionV2Repository>();
+        services.AddScoped<IMocV2Repository, MocV2Repository>();
+        services.AddScoped<ISafetyAlertsRepository, SafetyAlertsRepository>();
+        services.AddScoped<IUsersRepository, UsersRepository>();
+        services.AddScoped<IWorkPermitV2Repository, WorkPermitV2Repository>();
 
         services.AddScoped<IPushDataBuilder, AuditV2PushDataBuilder>();
         services.AddScoped<IPushDataBuilder, FirPushDataBuilder>();

@@ -81,8 +81,9 @@ namespace TELMEVO.Notification.Orchestrator.Repositories
 
         /// <summary>
         /// Active holders of the role in the organisation, narrowed by the policy's scope types
-        /// using the ids the context carries for each type. Mode None applies no scope filter, All
-        /// keeps users found in every listed scope, and Any keeps users found in at least one. A
+        /// using the ids the context carries for each type. Any keeps users found in at least one
+        /// listed scope; None and All (which the resolver sends with no scopes) keep users found in
+        /// every listed scope. A
         /// user is in a scope when one of their mapping rows holds one of that scope's ids. A
         /// listed type that the context gives no ids for, or that no table maps to users (Area),
         /// matches nobody.
@@ -92,14 +93,14 @@ namespace TELMEVO.Notification.Orchestrator.Repositories
         {
             var query = RoleHolders(roleId, orgId);
 
-            if (policy.Mode != RecipientScopeMode.None)
+            if (policy.Scopes is { Count: > 0 })
             {
                 // One user-id subquery per listed scope type; null marks a type nobody can match.
-                var scopeUserIds = (policy.Scopes ?? new List<RecipientScopeType>())
+                var scopeUserIds = policy.Scopes
                     .Select(type => ScopeUserIds(type, orgId, GetScopeIds(context, type)))
                     .ToList();
 
-                if (policy.Mode == RecipientScopeMode.All)
+                if (policy.Mode != RecipientScopeMode.Any)
                 {
                     if (scopeUserIds.Any(ids => ids == null))
                     {

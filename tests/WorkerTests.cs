@@ -1,0 +1,61 @@
+using System.Text;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using NsqSharp;
+using TELMEVO.Notification.Orchestrator.Worker;
+
+namespace TELMEVO.Notification.Orchestrator.Tests;
+
+public class WorkerTests
+{
+    private sealed class RecordedMessage(string body, int attempts) : IMessage
+    {
+        public byte[] Body { get; } = Encoding.UTF8.GetBytes(body);
+        public string Id => "m1";
+        public int Attempts { get; } = attempts;
+        public bool Finished { get; private set; }
+        public TimeSpan? Requeued { get; private set; }
+        public void Finish() => Finished = true;
+        public void Requeue(TimeSpan delay) => Requeued = delay;
+    }
+
+    [Fact]
+    public void PermanentFailureFromConsumedEventIsDeadLettered()
+    {
+        using var host = new TestHost();
+        Program.StartConsumer(host.Host);
+        const string body = "{\"EntityType\":\"no_such_module\",\"EventType\":\"created\"}";
+        host.Drop(TestHost.EventsTopic, body);
+
+        TestHost.WaitUntil(() => host.Read(TestHost.DlqTopic).Count == 1, "dead letter envelope");
+        var envelope = JObject.Parse(host.Read(TestHost.DlqTopic)[0]);
+        Assert.Equal(body, (string?)envelope["OriginalBody"]);
+        Assert.Equal(TestHost.EventsTopic, (string?)envelope["SourceTopic"]);
+        Assert.EndsWith("PermanentOrchestratorException", (string?)envelope["ErrorType"]);
+        Assert.Equal(1, (int)envelope["Attempts"]!);
+        TestHost.WaitUntil(() => !Directory.EnumerateFiles(Path.Combine(host.Spool, TestHost.EventsTopic), "*", SearchOption.AllDirectories).Any(), "message finished");
+    }
+
+    [Fact]
+    public void TransientFailureIsRequeuedWithBackoffThenDeadLettered()
+    {
+        using var host = new TestHost();
+        var handler = host.Host.Services.GetRequiredService<OrchestratorMessageHandler>();
+        // Malformed JSON is not permanent: it takes the retry path.
+        var second = new RecordedMessage("{not json", 2);
+        var fourth = new RecordedMessage("{not json", 4);
+        var fifth = new RecordedMessage("{not json", 5);
+
+        handler.HandleMessage(second);
+        handler.HandleMessage(fourth);
+        handler.HandleMessage(fifth);
+
+        Assert.Equal(TimeSpan.FromSeconds(8), second.Requeued);
+        Assert.Equal(TimeSpan.FromSeconds(30), fourth.Requeued);
+        Assert.False(second.Finished || fourth.Finished);
+        Assert.True(fifth.Finished);
+        Assert.Null(fifth.Requeued);
+        var envelope = JObject.Parse(Assert.Single(host.Read(TestHost.DlqTopic)));
+        Assert.Equal(5, (int)envelope["Attempts"]!);
+    }
+}
