@@ -4,6 +4,8 @@ using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json;
 using TELMEVO.Notification.Orchestrator.Contracts;
 using TELMEVO.Notification.Orchestrator.Data;
+using TELMEVO.Notification.Orchestrator.Entities.Enums;
+using TELMEVO.Notification.Orchestrator.Entities.Models;
 using TELMEVO.Notification.Orchestrator.Routing.Interfaces;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -69,6 +71,45 @@ public sealed class TestHost : IDisposable
     }
 
     public T Seed<T>(T row) where T : class => Seed([row])[0];
+
+    /// <summary>
+    /// A fresh organisation (UTC timezone) with one active site and one active role, so that every
+    /// test sees only its own recipients.
+    /// </summary>
+    public (OrganisationsDbo Organisation, IncidentLocationsDbo Site, int RoleId) SeedOrganisation()
+    {
+        var timezone = Seed(new TimezonesDbo { TimezoneCode = "UTC", TimezoneRegion = "UTC" });
+        var organisation = Seed(new OrganisationsDbo
+            { OrganisationName = "Org", Status = RecordStatus.Active, TimezoneId = timezone.Id });
+        var site = Seed(new IncidentLocationsDbo
+            { OrganisationId = organisation.Id, LocationName = "Plant A", Status = RecordStatus.Active, IsActive = true });
+        var role = Seed(new AcmRoleDbo { Status = RecordStatus.Active });
+        return (organisation, site, role.Id);
+    }
+
+    /// <summary>An active user of the organisation holding the role at the site.</summary>
+    public UserDbo SeedUser(int orgId, int siteId, int roleId, string name)
+    {
+        var user = Seed(new UserDbo
+        {
+            FirstName = name, DisplayName = name, Email = name.ToLowerInvariant() + "@example.com",
+            CountryCode = "+44", MobileNumber = "7700900123", Status = RecordStatus.Active
+        });
+        Seed(new UserOrganisationDbo
+            { UserId = user.Id, OrganisationId = orgId, Status = RecordStatus.Active, IsActive = true });
+        Seed(new UserAcmRoleDbo { UserId = user.Id, AcmRoleId = roleId, OrgId = orgId });
+        Seed(new IncidentSitesDbo { UserId = user.Id, IncidentLocationId = siteId });
+        return user;
+    }
+
+    public NotificationTemplatesDbo SeedTemplate(string entityType, string eventType, NotificationChannel channel,
+        string subject, string body, string? variables = null) =>
+        Seed(new NotificationTemplatesDbo
+        {
+            EntityType = entityType, EventType = eventType, Channel = channel, Subject = subject, Body = body,
+            Variables = variables, Version = 1, Status = RecordStatus.Active,
+            CreatedOn = DateTime.UtcNow, ModifiedOn = DateTime.UtcNow
+        });
 
     /// <summary>Routes one event as the message handler does, in a new scope.</summary>
     public async Task Route(NotificationEventDto notificationEvent)

@@ -1,7 +1,11 @@
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Newtonsoft.Json;
 using NsqSharp;
+using TELMEVO.Notification.Orchestrator.Contracts;
+using TELMEVO.Notification.Orchestrator.Entities.Enums;
+using TELMEVO.Notification.Orchestrator.Entities.Models;
 using TELMEVO.Notification.Orchestrator.Worker;
 
 namespace TELMEVO.Notification.Orchestrator.Tests;
@@ -17,6 +21,38 @@ public class WorkerTests
         public TimeSpan? Requeued { get; private set; }
         public void Finish() => Finished = true;
         public void Requeue(TimeSpan delay) => Requeued = delay;
+    }
+
+    [Fact]
+    public void ConsumedEventIsRoutedDispatchedAndFinished()
+    {
+        using var host = new TestHost();
+        var (organisation, site, roleId) = host.SeedOrganisation();
+        var user = host.SeedUser(organisation.Id, site.Id, roleId, "Ada");
+        var fir = host.Seed(new FirDbo
+        {
+            OrganisationId = organisation.Id, SiteId = site.Id, Uid = "FIR-1", FirState = "Open",
+            CreatedOn = DateTime.UtcNow, ModifiedOn = DateTime.UtcNow, Status = RecordStatus.Active
+        });
+        var template = host.SeedTemplate("fir", "fir_consumed", NotificationChannel.Email,
+            "FIR {{uid}}", "{{uid}} at {{siteName}}", "uid,siteName");
+        Program.StartConsumer(host.Host);
+
+        host.Drop(TestHost.EventsTopic, JsonConvert.SerializeObject(new NotificationEventDto
+        {
+            TemplateId = template.Id, EntityType = "fir", EventType = "fir_consumed", NotifyRoleId = roleId,
+            EntityContext = new EntityContextDto
+                { Parameters = { ["orgId"] = organisation.Id.ToString(), ["firId"] = fir.Id.ToString() } }
+        }));
+
+        TestHost.WaitUntil(() => host.Read(TestHost.DispatchTopic).Count == 1, "dispatch request");
+        var dispatch = host.Dispatches()[0];
+        Assert.Equal(template.Id, dispatch.TemplateId);
+        Assert.Equal([user.Email!], dispatch.Recipients.ToRecipients);
+        Assert.Equal("FIR-1", dispatch.Variables["uid"]);
+        Assert.Equal("Plant A", dispatch.Variables["siteName"]);
+        TestHost.WaitUntil(() => !Directory.EnumerateFiles(Path.Combine(host.Spool, TestHost.EventsTopic), "*", SearchOption.AllDirectories).Any(), "message finished");
+        Assert.Empty(host.Read(TestHost.DlqTopic));
     }
 
     [Fact]
