@@ -103,7 +103,7 @@ public class ModuleHandlerTestsC
         await host.Route(new NotificationEventDto
         {
             TemplateId = template.Id, EntityType = "safety_kaizen_v2", NotifyRoleId = roleId,
-            EntityContext = Context("orgId", org.Id, "safetyKaizenId", kaizen.Id, "viewLink", "https://t/sk/1")
+            EntityContext = Context("orgId", org.Id, "safetyKaizenV2Id", kaizen.Id, "viewLink", "https://t/sk/1")
         });
 
         var dispatch = Assert.Single(host.Dispatches());
@@ -114,6 +114,9 @@ public class ModuleHandlerTestsC
         Assert.Equal(("SK-1", "Submitted", "Ada", "Ergonomics", "https://t/sk/1"),
             (dispatch.Variables["uid"], dispatch.Variables["status"], dispatch.Variables["reportedBy"],
              dispatch.Variables["categoryName"], dispatch.Variables["viewLink"]));
+        using var scope = host.Host.Services.CreateScope();
+        Assert.Equal(kaizen.Id, scope.ServiceProvider.GetRequiredService<DatabaseContext>()
+            .UserPushNotificationHistory.Single(h => h.UserId == ada.Id).ReferenceId);
     }
 
     [Fact]

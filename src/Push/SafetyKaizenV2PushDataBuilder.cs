@@ -28,10 +28,11 @@ namespace TELMEVO.Notification.Orchestrator.Push
                 ["EntityType"] = EntityType
             };
 
-            // Three keys are tried in order, each only when the one before returned null: with no
-            // safetyKaizenId but kaizenId "42", SafetyKaizenId becomes "42", and sourceRecordId is
-            // read only when both are null.
+            // Four keys are tried in order, each only when the one before returned null: with no
+            // safetyKaizenV2Id or safetyKaizenId but kaizenId "42", SafetyKaizenId becomes "42", and
+            // sourceRecordId is read only when all three are null.
             AddIfPresent(data, "SafetyKaizenId",
+                request.EntityContext.Get("safetyKaizenV2Id") ??
                 request.EntityContext.Get("safetyKaizenId") ??
                 request.EntityContext.Get("kaizenId") ??
                 request.EntityContext.Get("sourceRecordId"));

@@ -48,7 +48,7 @@ namespace TELMEVO.Notification.Orchestrator.Services
 		// first match wins
 		private static readonly string[] ReferenceIdKeys =
 		{
-			"AlertId", "WorkPermitId", "InspectionId", "AuditId", "FirId", "InvestigationId"
+			"AlertId", "WorkPermitId", "InspectionId", "AuditId", "FirId", "InvestigationId", "SafetyKaizenId"
 		};
 		#endregion
 
