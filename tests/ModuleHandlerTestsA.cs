@@ -21,7 +21,7 @@ public class ModuleHandlerTestsA
         using var host = new TestHost();
         var (organisation, site, roleId) = host.SeedOrganisation();
         var user = host.SeedUser(organisation.Id, site.Id, roleId, "Ada");
-        var device = SeedDevice(host, user.Id, "iOS");
+        var device = host.SeedDevice(user.Id, "iOS");
         var audit = SeedAudit(host, organisation.Id, site.Id, user.Id, startDate: new DateTime(2030, 5, 1, 10, 0, 0));
         var template = host.SeedTemplate("audit_v2", "audit_v2_scheduled", NotificationChannel.Push,
             "Audit {{AuditUID}}", "{{AuditName}} at {{site}} on {{AuditDate}}", "AuditUID,AuditName,site,AuditDate");
@@ -77,7 +77,7 @@ public class ModuleHandlerTestsA
         using var host = new TestHost();
         var (organisation, site, roleId) = host.SeedOrganisation();
         var user = host.SeedUser(organisation.Id, site.Id, roleId, "Ada");
-        var device = SeedDevice(host, user.Id, "Android");
+        var device = host.SeedDevice(user.Id, "Android");
         var category = SeedCategory(host, organisation.Id);
         var investigation = host.Seed(new InvestigationDbo
         {
@@ -117,7 +117,7 @@ public class ModuleHandlerTestsA
         using var host = new TestHost();
         var (organisation, site, roleId) = host.SeedOrganisation();
         var user = host.SeedUser(organisation.Id, site.Id, roleId, "Ada");
-        var device = SeedDevice(host, user.Id, "iOS");
+        var device = host.SeedDevice(user.Id, "iOS");
         var fir = SeedFir(host, organisation.Id, site.Id);
         var template = host.SeedTemplate("fir", "fir_raised", NotificationChannel.Push,
             "FIR {{uid}}", "{{description}} at {{siteName}}", "uid,siteName,description,state");
@@ -220,8 +220,8 @@ public class ModuleHandlerTestsA
         var (organisation, site, roleId) = host.SeedOrganisation();
         var ada = host.SeedUser(organisation.Id, site.Id, roleId, "Ada");
         var bob = host.SeedUser(organisation.Id, site.Id, roleId, "Bob");
-        var adaDevice = SeedDevice(host, ada.Id, "iOS");
-        var bobDevice = SeedDevice(host, bob.Id, "Android");
+        var adaDevice = host.SeedDevice(ada.Id, "iOS");
+        var bobDevice = host.SeedDevice(bob.Id, "Android");
         var audit = SeedAudit(host, organisation.Id, site.Id, ada.Id, new DateTime(2030, 5, 1, 10, 0, 0));
         var template = host.SeedTemplate("audit_v2", "audit_v2_scheduled", NotificationChannel.Push,
             "Hi {{DisplayName}}", "{{AuditUID}}", "AuditUID; displayname");
@@ -371,7 +371,7 @@ public class ModuleHandlerTestsA
         var elsewhere = host.Seed(new IncidentLocationsDbo
             { OrganisationId = organisation.Id, LocationName = "Plant B", Status = RecordStatus.Active, IsActive = true });
         var user = host.SeedUser(organisation.Id, elsewhere.Id, roleId, "Ada");
-        SeedDevice(host, user.Id, "iOS");
+        host.SeedDevice(user.Id, "iOS");
         var investigation = SeedInvestigation(host, organisation.Id, site.Id);
         var template = host.SeedTemplate("investigation", "investigation_opened", NotificationChannel.Push, "s", "b", "uid");
         NotificationEventDto Event(RecipientScopePolicyDto? policy) => new()
@@ -402,13 +402,6 @@ public class ModuleHandlerTestsA
         TemplateId = templateId, EntityType = "fir", EventType = "fir_raised", NotifyRoleId = roleId,
         EntityContext = Context(("orgId", orgId), ("firId", firId), ("description", "Wet floor"))
     };
-
-    private static UserDeviceDbo SeedDevice(TestHost host, int userId, string type, bool? status = true, string? endPoint = null) =>
-        host.Seed(new UserDeviceDbo
-        {
-            UserId = userId, DeviceType = type, DeviceId = Guid.NewGuid().ToString("N"), Status = status,
-            EndPoint = endPoint ?? "arn:aws:sns:endpoint/" + Guid.NewGuid().ToString("N")
-        });
 
     private static CategoryConfigurationsDbo SeedCategory(TestHost host, int orgId) =>
         host.Seed(new CategoryConfigurationsDbo { OrganisationId = orgId, ModuleId = 1, Name = "Hazards", Status = RecordStatus.Active });

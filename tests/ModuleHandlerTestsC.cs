@@ -19,7 +19,7 @@ public class ModuleHandlerTestsC
         using var host = new TestHost();
         var (org, site, roleId) = host.SeedOrganisation();
         var ada = host.SeedUser(org.Id, site.Id, roleId, "Ada");
-        var device = Device(host, ada.Id);
+        var device = host.SeedDevice(ada.Id, "iOS");
         host.Seed(new UserDeviceDbo { UserId = ada.Id, DeviceType = "Android", EndPoint = "arn:off", Status = false });
         var alert = host.Seed(new SafetyAlertDbo
         {
@@ -89,7 +89,7 @@ public class ModuleHandlerTestsC
         using var host = new TestHost();
         var (org, site, roleId) = host.SeedOrganisation();
         var ada = host.SeedUser(org.Id, site.Id, roleId, "Ada");
-        var device = Device(host, ada.Id);
+        var device = host.SeedDevice(ada.Id, "iOS");
         var category = host.Seed(new CategoryConfigurationsDbo
             { OrganisationId = org.Id, ModuleId = 1, Name = "Ergonomics", Status = RecordStatus.Active });
         var kaizen = host.Seed(new SafetyKaizenV2Dbo
@@ -227,7 +227,7 @@ public class ModuleHandlerTestsC
         using var host = new TestHost();
         var (org, site, roleId) = host.SeedOrganisation();
         var ada = host.SeedUser(org.Id, site.Id, roleId, "Ada");
-        var device = Device(host, ada.Id);
+        var device = host.SeedDevice(ada.Id, "iOS");
         var permit = Permit(host, org.Id, site.Id, ada.Id);
         var hot = Category(host, org.Id, "Hot Work");
         var electrical = Category(host, org.Id, "Electrical");
@@ -297,7 +297,7 @@ public class ModuleHandlerTestsC
         using var host = new TestHost();
         var (org, site, roleId) = host.SeedOrganisation();
         var ada = host.SeedUser(org.Id, site.Id, roleId, "Ada");
-        var device = Device(host, ada.Id);
+        var device = host.SeedDevice(ada.Id, "iOS");
         var permit = Permit(host, org.Id, site.Id, ada.Id);
         var eventType = "wp_channel_" + Guid.NewGuid();
         var email = host.SeedTemplate("work_permit_v2", eventType, NotificationChannel.Email, "s", "b", "uid");
@@ -329,9 +329,6 @@ public class ModuleHandlerTestsC
 
     private static Dictionary<string, string?> PushData(NotificationDispatcherRequestDto dispatch) =>
         dispatch.Push.Data.ToDictionary(p => p.Key, p => p.Value?.ToString());
-
-    private static UserDeviceDbo Device(TestHost host, int userId) =>
-        host.Seed(new UserDeviceDbo { UserId = userId, DeviceType = "iOS", EndPoint = "arn:" + Guid.NewGuid(), Status = true });
 
     private static CategoryConfigurationsDbo Category(TestHost host, int orgId, string name) =>
         host.Seed(new CategoryConfigurationsDbo { OrganisationId = orgId, ModuleId = 1, Name = name, Status = RecordStatus.Active });

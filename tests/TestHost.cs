@@ -102,6 +102,14 @@ public sealed class TestHost : IDisposable
         return user;
     }
 
+    /// <summary>An active push device of the user with a unique endpoint.</summary>
+    public UserDeviceDbo SeedDevice(int userId, string type) =>
+        Seed(new UserDeviceDbo
+        {
+            UserId = userId, DeviceType = type, DeviceId = Guid.NewGuid().ToString("N"), Status = true,
+            EndPoint = "arn:aws:sns:endpoint/" + Guid.NewGuid().ToString("N")
+        });
+
     public NotificationTemplatesDbo SeedTemplate(string entityType, string eventType, NotificationChannel channel,
         string subject, string body, string? variables = null) =>
         Seed(new NotificationTemplatesDbo
