@@ -51,24 +51,29 @@ public class ModuleHandlerTestsA
     public async Task EsgCreatedEventYieldsEmailWithPurchaseUid()
     {
         using var host = new TestHost();
-        var (organisation, site, _) = host.SeedOrganisation();
+        var (organisation, site, roleId) = host.SeedOrganisation();
+        host.SeedUser(organisation.Id, site.Id, roleId, "Ada");
+        host.SeedUser(organisation.Id, site.Id, roleId, "Bob");
         var purchase = SeedPurchase(host, organisation.Id, site.Id);
         // The handler takes the highest active version of the event type's email template.
         var template = SeedEsgTemplate(host);
 
         await host.Route(new NotificationEventDto
         {
-            EntityType = "esg", EventType = "esg.record.created",
+            EntityType = "esg", EventType = "esg.record.created", NotifyRoleId = roleId,
             EntityContext = Context(("esgPurchaseId", purchase.Id))
         });
 
-        var dispatch = Assert.Single(host.Dispatches());
-        Assert.Equal(template.Id, dispatch.TemplateId);
-        Assert.Equal($"ESG {purchase.Uid}", dispatch.Subject);
-        Assert.Equal(purchase.Uid, dispatch.Variables["uid"]);
-        // The handler resolves no recipients: every ESG dispatch goes to this fixed address.
-        Assert.Equal(["test@sample.com"], dispatch.Recipients.ToRecipients);
-        Assert.Null(dispatch.Push);
+        // The two holders of the role at the purchase's location get one request each.
+        var dispatches = host.Dispatches().OrderBy(d => d.Recipients.ToRecipients.Single()).ToList();
+        Assert.Equal(["ada@example.com", "bob@example.com"], dispatches.Select(d => d.Recipients.ToRecipients.Single()));
+        Assert.All(dispatches, dispatch =>
+        {
+            Assert.Equal(template.Id, dispatch.TemplateId);
+            Assert.Equal($"ESG {purchase.Uid}", dispatch.Subject);
+            Assert.Equal(purchase.Uid, dispatch.Variables["uid"]);
+            Assert.Null(dispatch.Push);
+        });
     }
 
     [Fact]

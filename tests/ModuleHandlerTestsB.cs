@@ -100,7 +100,7 @@ public class ModuleHandlerTestsB
     {
         using var host = new TestHost();
         var (org, site, roleId, ada) = Setup(host);
-        host.SeedUser(org.Id, site.Id, roleId, "Bob");
+        var bob = host.SeedUser(org.Id, site.Id, roleId, "Bob");
         var moc = SeedMoc(host, org.Id, site.Id, ada.Id);
         var template = host.SeedTemplate("moc_v2", Unique("moc_created"), NotificationChannel.Email,
             "MoC {{MocUid}} for {{UserName}}", "body", "MocUid,SiteName,CategoryName,InitiatedBy,ViewLink");
@@ -119,6 +119,23 @@ public class ModuleHandlerTestsB
         Assert.Equal("Ada", variables["InitiatedBy"]);
         Assert.Equal("https://app/moc/1", variables["ViewLink"]);
         Assert.Equal("Bob", dispatches[1].Variables["DisplayName"]);
+
+        // Scoped to the MoC's departments: only Bob, a member of the linked department 21, is reached.
+        var departments = host.Seed(new AcmModuleDbo { Name = "Departments" });
+        host.Seed(new ModuleRecordAssociationDbo
+        {
+            OrganisationId = org.Id, SourceModuleId = 9, SourceRecordId = moc.Id, TargetModuleId = departments.Id,
+            TargetRecordId = 21, Status = RecordStatus.Active
+        });
+        host.Seed(new UserDepartmentDbo { UserId = bob.Id, DepartmentId = 21, OrganisationId = org.Id, Status = RecordStatus.Active });
+        var scoped = Event("moc_v2", template.Id, template.EventType, roleId,
+            ("mocId", moc.Id.ToString()), ("orgId", org.Id.ToString()));
+        scoped.ModuleId = 9;
+        scoped.RecipientScopePolicy = new RecipientScopePolicyDto
+            { Mode = RecipientScopeMode.Any, Scopes = [RecipientScopeType.Department] };
+        Directory.Delete(Path.Combine(host.Spool, TestHost.DispatchTopic), true);
+        await host.Route(scoped);
+        Assert.Equal(["bob@example.com"], host.Dispatches().Select(d => d.Recipients.ToRecipients.Single()));
     }
 
     [Fact]

@@ -83,6 +83,18 @@ public class RoutingAndRecipientTests
         Assert.Equal((sms.Id, NotificationChannel.Sms, "+447700900123"),
             (dispatches[1].TemplateId, dispatches[1].Channel, Assert.Single(dispatches[1].Recipients.ToRecipients)));
         Assert.All(dispatches, d => Assert.Equal("FIR FIR-1", d.Subject));
+
+        // The recipient scope carries over to the per-channel copy: only Bob, at the scoped site.
+        var scoped = FirEvent(w.Fir, eventType, metadata: new() { ["channels"] = "[0]" });
+        scoped.NotifyRoleId = w.RoleId;
+        scoped.RecipientScopePolicy = new RecipientScopePolicyDto
+            { Mode = RecipientScopeMode.Any, Scopes = [RecipientScopeType.Site] };
+        scoped.NotificationContext = new NotificationContextDto
+        {
+            OrganisationId = w.Org.Id,
+            Scopes = [new NotificationContextScopeDto { Type = RecipientScopeType.Site, Ids = [w.OtherSite.Id] }]
+        };
+        Assert.Equal([w.Bob.Email!], await RecipientsOf(host, scoped));
     }
 
     [Fact]
@@ -213,6 +225,20 @@ public class RoutingAndRecipientTests
 
         Assert.Equal(["eve@partner.test"], dispatch.Recipients.ToRecipients);
         Assert.Equal("Hi Eve", dispatch.Subject);
+    }
+
+    [Fact]
+    public async Task NonTelmevoSmsRecipientsGetOneDispatchEachAtTheGivenNumber()
+    {
+        using var host = new TestHost();
+        var w = SeedWorld(host);
+        var template = host.SeedTemplate("fir", NewEventType("fir_external_sms_"), NotificationChannel.Sms, "S", "b");
+        var e = FirEvent(w.Fir, template.EventType, template.Id);
+        e.NotifyRoleId = w.RoleId;
+        e.NonTelmevoRecipients = [new() { Name = "Gate Guard", Address = "+447700900555" },
+            new() { Name = "Contractor Lead", Address = "+819011112222" }];
+
+        Assert.Equal(["+447700900555", "+819011112222"], await RecipientsOf(host, e));
     }
 
     [Fact]

@@ -2,8 +2,8 @@
  * Builds per-recipient dispatch requests from a template, a recipient list and shared variable
  * values in one LINQ pipeline. Each user is paired with a contact for the template's channel, and
  * users with a blank contact are dropped. Each remaining user gets its own variable copy with name
- * keys and a rendered subject. Unlike the work permit handler's dispatch builder, there is no
- * DirectAddress override and no lower-case userName key.
+ * keys and a rendered subject. As in the work permit handler's dispatch builder, a non-blank
+ * DirectAddress wins for every channel; unlike it, there is no lower-case userName key.
  */
 using TELMEVO.Notification.Orchestrator.Contracts;
 using TELMEVO.Notification.Orchestrator.Entities.Enums;
@@ -72,11 +72,12 @@ public static class RecipientDispatchBuilder
     }
 
     /// <summary>
-    /// Email is returned as is, even when blank, and the Where clause in Build removes blank
-    /// contacts. Push and other channels give null and are dropped.
+    /// A non-blank DirectAddress is returned as is for every channel. Otherwise email is returned
+    /// as is, even when blank, and the Where clause in Build removes blank contacts. Push and other
+    /// channels give null and are dropped.
     /// </summary>
     private static string? GetContact(NotificationChannel channel, UserDbo user) =>
-        channel switch
+        !string.IsNullOrWhiteSpace(user.DirectAddress) ? user.DirectAddress : channel switch
         {
             NotificationChannel.Email => user.Email,
             NotificationChannel.Whatsapp => JoinNumber(user.WhatsappCountryCode, user.WhatsappNumber),

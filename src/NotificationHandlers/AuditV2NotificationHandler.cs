@@ -217,8 +217,9 @@ public class AuditV2NotificationHandler : IEntityTypeNotificationHandler
 
     private static string? ResolveContact(NotificationChannel channel, UserDbo user)
     {
-        // Any channel not listed yields null, so its users are skipped by the caller.
-        return channel switch
+        // A non-blank DirectAddress is returned as it is for every channel. Otherwise any channel
+        // not listed yields null, so its users are skipped by the caller.
+        return !string.IsNullOrWhiteSpace(user.DirectAddress) ? user.DirectAddress : channel switch
         {
             NotificationChannel.Email => NullIfBlank(user.Email),
             NotificationChannel.Whatsapp => Join(user.WhatsappCountryCode, user.WhatsappNumber),

@@ -1,14 +1,16 @@
 /*
  * Handles esg events, of which only esg.record.created is supported. It reads the purchase id from
  * the event context, loads the purchase and the email template for the event type, adds the
- * purchase uid to the resolved variables, and returns a single dispatch request. Any other event
- * type, a missing id, a missing purchase or a missing template ends in a
+ * purchase uid to the resolved variables, and returns a dispatch request for each recipient found
+ * for the purchase's organisation, location and id. Any other event type, a missing id, a missing
+ * purchase, a missing template or no recipients for an unrestricted scope ends in a
  * PermanentOrchestratorException, so such messages are not retried.
  */
 using TELMEVO.Notification.Orchestrator.Contracts;
 using TELMEVO.Notification.Orchestrator.Entities.Enums;
 using TELMEVO.Notification.Orchestrator.Entities.Models;
 using TELMEVO.Notification.Orchestrator.Exceptions;
+using TELMEVO.Notification.Orchestrator.Helpers;
 using TELMEVO.Notification.Orchestrator.NotificationHandlers.Interfaces;
 using TELMEVO.Notification.Orchestrator.Services;
 using TELMEVO.Notification.Orchestrator.Services.Interfaces;
@@ -24,14 +26,17 @@ public class EsgModuleNotificationHandler : IEntityTypeNotificationHandler
     private readonly IEsgModuleService _esgModuleService;
     private readonly INotificationTemplatesService _notificationTemplatesService;
     private readonly INotificationVariableResolver _notificationVariableResolver;
+    private readonly IUsersService _usersService;
 
     public EsgModuleNotificationHandler(
         IEsgModuleService esgModuleService,
         INotificationTemplatesService notificationTemplatesService,
-        INotificationVariableResolver notificationVariableResolver)
+        INotificationVariableResolver notificationVariableResolver,
+        IUsersService usersService)
     {
         _esgModuleService = esgModuleService;
         _notificationTemplatesService = notificationTemplatesService;
+        _usersService = usersService;
         _notificationVariableResolver = notificationVariableResolver;
     }
 
@@ -75,20 +80,20 @@ public class EsgModuleNotificationHandler : IEntityTypeNotificationHandler
         Dictionary<string, string> values = new Dictionary<string, string> { { "uid", esgPurchase.Uid ?? string.Empty } };
         Dictionary<string, string> variableValues = _notificationVariableResolver.Resolve(esgPurchase, template, request, values);
 
-        return
-        [
-            new ()
+        var recipients = await _usersService.GetRecipientsWithDetailsAsync(
+            messageId, esgPurchase.OrganisationId, request, template,
+            siteId: esgPurchase.LocationId, recordId: esgPurchase.Id).ConfigureAwait(false);
+        // An empty result is a quiet no-op only when the request's recipient scope is restricted.
+        if (recipients == null || recipients.Count == 0)
+        {
+            if (NotificationRecipientResolver.IsScopeRestricted(request))
             {
-                TemplateId = template.Id,
-                Subject =  TemplateTextRenderer.Replace(template.Subject, variableValues),
-                Variables = variableValues,
-                Recipients = new NotificationRecipientDto
-                {
-                    ToRecipients = [
-                        "test@sample.com"
-                    ]
-                }
+                return [];
             }
-        ];
+
+            throw new PermanentOrchestratorException($"No recipient addresses found for message ID {messageId}");
+        }
+
+        return RecipientDispatchBuilder.Build(template, recipients, variableValues);
     }
 }

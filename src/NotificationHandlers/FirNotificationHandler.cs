@@ -114,8 +114,9 @@ public class FirNotificationHandler : IEntityTypeNotificationHandler
         var requests = new List<NotificationDispatcherRequestDto>();
         foreach (var recipientUser in recipientUsers)
         {
-            // Resolve this recipient's own address for the template's channel.
-            string? recipient = template.Channel switch
+            // Resolve this recipient's own address for the template's channel. A non-blank
+            // DirectAddress is used as it is for every channel.
+            string? recipient = !string.IsNullOrWhiteSpace(recipientUser.DirectAddress) ? recipientUser.DirectAddress : template.Channel switch
             {
                 NotificationChannel.Email => string.IsNullOrWhiteSpace(recipientUser.Email) ? null : recipientUser.Email,
                 NotificationChannel.Whatsapp => (string.IsNullOrWhiteSpace(recipientUser.WhatsappCountryCode) || string.IsNullOrWhiteSpace(recipientUser.WhatsappNumber))
@@ -125,7 +126,7 @@ public class FirNotificationHandler : IEntityTypeNotificationHandler
                 _ => null
             };
             // Users with no address for the channel are skipped without error. A channel not
-            // listed above yields null for everyone, so the result is an empty list.
+            // listed above yields null for everyone without a DirectAddress.
             if (string.IsNullOrWhiteSpace(recipient)) continue;
 
             // The indexer assignments overwrite any base variable with the same key. Both names

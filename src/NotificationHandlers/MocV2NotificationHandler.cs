@@ -87,10 +87,10 @@ namespace TELMEVO.Notification.Orchestrator.NotificationHandlers
 
             var template = await FetchTemplateAsync(messageId, request.TemplateId, request.EventType).ConfigureAwait(false);
 
-            // Recipients are scoped by the Moc's site; no investigation id applies, so null is
-            // passed.
+            // Recipients are scoped by the Moc's site and id, so a scoped request reaches the
+            // Moc's department, section, area and company links.
             var recipientUsers = await _usersService
-                .GetRecipientsWithDetailsAsync(messageId, orgId, request, template, moc.SiteId, null)
+                .GetRecipientsWithDetailsAsync(messageId, orgId, request, template, moc.SiteId, moc.Id)
                 .ConfigureAwait(false);
             // There is no exemption for scope-restricted requests here: a null or empty list
             // always throws.

@@ -137,10 +137,11 @@ namespace TELMEVO.Notification.Orchestrator.NotificationHandlers
             var dispatches = new List<NotificationDispatcherRequestDto>();
             foreach (var user in recipientUsers)
             {
-                // Phone addresses are the country code and number joined without a separator, e.g.
+                // A non-blank DirectAddress is used as it is for every channel. Otherwise phone
+                // addresses are the country code and number joined without a separator, e.g.
                 // "91" and "12345" give "9112345"; a blank part, or any channel other than email,
                 // WhatsApp or SMS, yields null.
-                var address = template.Channel switch
+                var address = !string.IsNullOrWhiteSpace(user.DirectAddress) ? user.DirectAddress : template.Channel switch
                 {
                     NotificationChannel.Email => string.IsNullOrWhiteSpace(user.Email) ? null : user.Email,
                     NotificationChannel.Whatsapp =>

@@ -172,10 +172,11 @@ public class VisitorManagementNotificationHandler : IEntityTypeNotificationHandl
 
         foreach (var recipientUser in recipientUsers)
         {
-            // The address depends on the channel. WhatsApp uses the WhatsApp number and falls back
-            // to the mobile number when that builds to null. SMS uses only the mobile number. Any
-            // other channel yields null, so every recipient would be skipped.
-            string? dialingNumber = template.Channel switch
+            // A non-blank DirectAddress is used as it is for every channel. Otherwise the address
+            // depends on the channel. WhatsApp uses the WhatsApp number and falls back to the
+            // mobile number when that builds to null. SMS uses only the mobile number. Any other
+            // channel yields null, so such a recipient is skipped.
+            string? dialingNumber = !string.IsNullOrWhiteSpace(recipientUser.DirectAddress) ? recipientUser.DirectAddress : template.Channel switch
             {
                 Entities.Enums.NotificationChannel.Email => string.IsNullOrWhiteSpace(recipientUser.Email) ? null : recipientUser.Email,
                 Entities.Enums.NotificationChannel.Whatsapp => PhoneNumberHelper.BuildDialingNumber(recipientUser.WhatsappCountryCode, recipientUser.WhatsappNumber)

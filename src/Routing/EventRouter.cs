@@ -204,8 +204,9 @@ public class EventRouter : IEventRouter
             }
 
             // A copy is made rather than setting TemplateId on the request itself, so the original
-            // stays untouched for the next channel. Only the listed properties carry over, and
-            // Metadata is the same instance, "channels" entry included.
+            // stays untouched for the next channel. Only the listed properties carry over, the
+            // recipient scope among them, and Metadata is the same instance, "channels" entry
+            // included.
             var channelRequest = new NotificationEventDto
             {
                 TemplateId = channelTemplate.Id,
@@ -218,7 +219,10 @@ public class EventRouter : IEventRouter
                 EntityContext = request.EntityContext,
                 Metadata = request.Metadata,
                 ActorContext = request.ActorContext,
-                NonTelmevoRecipients = request.NonTelmevoRecipients
+                NonTelmevoRecipients = request.NonTelmevoRecipients,
+                RecipientScopePolicy = request.RecipientScopePolicy,
+                NotificationContext = request.NotificationContext,
+                TargetType = request.TargetType
             };
 
             // Only PermanentOrchestratorException is caught. Any other exception escapes the loop
