@@ -94,4 +94,20 @@ public class WorkerTests
         var envelope = JObject.Parse(Assert.Single(host.Read(TestHost.DlqTopic)));
         Assert.Equal(5, (int)envelope["Attempts"]!);
     }
+
+    [Fact]
+    public void FailedDeadLetterPublishLeavesTheMessageUnfinishedAndThrows()
+    {
+        // A file where the dead-letter spool folder should be makes the publish fail.
+        var notAFolder = Path.GetTempFileName();
+        using var host = new TestHost($"--Nsq:Dlq:ProducerNsqdTcpAddress={notAFolder}");
+        var handler = host.Host.Services.GetRequiredService<OrchestratorMessageHandler>();
+        var permanent = new RecordedMessage("{\"EntityType\":\"no_such_module\",\"EventType\":\"created\"}", 1);
+        var exhausted = new RecordedMessage("{not json", 5);
+
+        Assert.ThrowsAny<IOException>(() => handler.HandleMessage(permanent));
+        Assert.ThrowsAny<IOException>(() => handler.HandleMessage(exhausted));
+        Assert.False(permanent.Finished || exhausted.Finished);
+        File.Delete(notAFolder);
+    }
 }

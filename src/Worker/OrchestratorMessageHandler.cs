@@ -148,8 +148,8 @@ public class OrchestratorMessageHandler : IHandler
                 : envelopeJson;
             _logger.Information("Dead letter envelope for DLQ message: " + loggableEnvelope);
 
-            // Finish comes after the publish, so a failed publish lands in the catch below and
-            // leaves the message unfinished.
+            // Finish comes after the publish, so a failed publish lands in the catch below, which
+            // rethrows so the consumer puts the unfinished message back rather than taking it as handled.
             _dlq.PublishAsync(envelope).GetAwaiter().GetResult();
             _logger.Information("Sent message ID " + message.Id + " to DLQ");
             message.Finish();
@@ -157,6 +157,7 @@ public class OrchestratorMessageHandler : IHandler
         catch (Exception ex1)
         {
             _logger.Fatal("Unexpected error occurred: " + ex1.Message, ex1);
+            throw;
         }
     }
 }
