@@ -222,8 +222,8 @@ public class AuditV2NotificationHandler : IEntityTypeNotificationHandler
         return !string.IsNullOrWhiteSpace(user.DirectAddress) ? user.DirectAddress : channel switch
         {
             NotificationChannel.Email => NullIfBlank(user.Email),
-            NotificationChannel.Whatsapp => Join(user.WhatsappCountryCode, user.WhatsappNumber),
-            NotificationChannel.Sms => Join(user.CountryCode, user.MobileNumber),
+            NotificationChannel.Whatsapp => JoinPhone(user.WhatsappCountryCode, user.WhatsappNumber),
+            NotificationChannel.Sms => JoinPhone(user.CountryCode, user.MobileNumber),
             _ => null,
         };
     }
@@ -233,7 +233,7 @@ public class AuditV2NotificationHandler : IEntityTypeNotificationHandler
         return string.IsNullOrWhiteSpace(value) ? null : value;
     }
 
-    private static string? Join(string? countryCode, string? number)
+    private static string? JoinPhone(string? countryCode, string? number)
     {
         // Both parts are required and are joined with no separator; for example country code "+91"
         // and number "9876543210" give "+919876543210".
@@ -404,8 +404,8 @@ internal static class AuditV2ReminderRules
     {
         // The list of valid states takes priority; the single scheduled state is used only when
         // that list is absent.
-        string? open = context.Get("validStateTypeIds") ?? context.Get("scheduledStateTypeId");
-        if (string.IsNullOrWhiteSpace(open))
+        string? openStateIds = context.Get("validStateTypeIds") ?? context.Get("scheduledStateTypeId");
+        if (string.IsNullOrWhiteSpace(openStateIds))
         {
             // No recorded states means nothing to compare, so the state check never marks the
             // reminder stale.
@@ -414,7 +414,7 @@ internal static class AuditV2ReminderRules
 
         // For example, with "3, 5" queued and the audit now in state 4, the audit has left its
         // states and the reminder is stale.
-        return !open.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        return !openStateIds.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Contains(audit.AuditStateTypeId.ToString(CultureInfo.InvariantCulture));
     }
 

@@ -87,9 +87,8 @@ public class FirNotificationHandler : IEntityTypeNotificationHandler
         if (template.Channel == NotificationChannel.Push)
         {
             var baseVariables = ResolveBaseVariables(template, fir, request, viewLink, emailFooter, description, _notificationVariableResolver);
-            var singleDispatch = await _pushDispatchBuilder.BuildAsync(
+            return await _pushDispatchBuilder.BuildAsync(
                 messageId, orgId, template, recipientUsers, baseVariables, request).ConfigureAwait(false);
-            return singleDispatch;
         }
 
         return BuildPerRecipientDispatches(
@@ -183,8 +182,7 @@ public class FirNotificationHandler : IEntityTypeNotificationHandler
 
         // The resolver always runs and its returned map replaces the one built from the template
         // fields.
-        variables = notificationVariableResolver.Resolve(fir, template, request, variables);
-        return variables;
+        return notificationVariableResolver.Resolve(fir, template, request, variables);
     }
     /// <summary>
     /// Resolves a list of template variable names to their actual values from a FIR entity.
@@ -279,13 +277,13 @@ public class FirNotificationHandler : IEntityTypeNotificationHandler
         // for the Email channel template.
         if (templateId.HasValue)
         {
-            var t = await _notificationTemplatesService.GetByTemplateIdAsync(templateId.Value).ConfigureAwait(false);
-            return t ?? throw new PermanentOrchestratorException($"No template found for ID {templateId.Value}, message ID {messageId}");
+            var template = await _notificationTemplatesService.GetByTemplateIdAsync(templateId.Value).ConfigureAwait(false);
+            return template ?? throw new PermanentOrchestratorException($"No template found for ID {templateId.Value}, message ID {messageId}");
         }
         if (!string.IsNullOrWhiteSpace(eventType))
         {
-            var t = await _notificationTemplatesService.GetByEventTypeAndChannelAsync(eventType, NotificationChannel.Email).ConfigureAwait(false);
-            return t ?? throw new PermanentOrchestratorException($"No email template found for event type {eventType}, message ID {messageId}");
+            var template = await _notificationTemplatesService.GetByEventTypeAndChannelAsync(eventType, NotificationChannel.Email).ConfigureAwait(false);
+            return template ?? throw new PermanentOrchestratorException($"No email template found for event type {eventType}, message ID {messageId}");
         }
         // Reached only when there is neither a template id nor a non-blank event type.
         throw new PermanentOrchestratorException($"No template or event type provided for message ID {messageId}");

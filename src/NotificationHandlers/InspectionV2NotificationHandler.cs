@@ -467,9 +467,7 @@ namespace TELMEVO.Notification.Orchestrator.NotificationHandlers
 
             // Trimming happens before lower-casing. For example, " Inspection_V2\t" becomes
             // "inspection_v2".
-            var normalized = entityType.Trim().ToLower();
-
-            return normalized;
+            return entityType.Trim().ToLower();
         }
 
         /// <summary>
