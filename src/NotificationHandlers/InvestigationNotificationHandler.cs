@@ -117,10 +117,10 @@ namespace TELMEVO.Notification.Orchestrator.NotificationHandlers
                 return await _pushDispatchBuilder.BuildAsync(messageId, orgId, template, recipientUsers, pushValues, request).ConfigureAwait(false);
             }
 
-            var recipientAddress = await _usersService.GetRecipientsWithDetailsAsync(
+            var recipients = await _usersService.GetRecipientsWithDetailsAsync(
                 messageId, orgId, request, template, investigation.SiteId, investigation.Id).ConfigureAwait(false);
 
-            if (recipientAddress == null || recipientAddress.Count == 0)
+            if (recipients == null || recipients.Count == 0)
             {
                 if (NotificationRecipientResolver.IsScopeRestricted(request))
                     return new List<NotificationDispatcherRequestDto>();
@@ -135,7 +135,7 @@ namespace TELMEVO.Notification.Orchestrator.NotificationHandlers
 
             // RecipientDispatchBuilder turns the shared variable values and the recipient list
             // into the returned dispatches.
-            return RecipientDispatchBuilder.Build(template, recipientAddress, baseVariableValues);
+            return RecipientDispatchBuilder.Build(template, recipients, baseVariableValues);
         }
 
         /// <summary>
@@ -167,10 +167,8 @@ namespace TELMEVO.Notification.Orchestrator.NotificationHandlers
                     request.EntityContext);
             }
 
-            baseVariableValues = notificationVariableResolver.Resolve(
+            return notificationVariableResolver.Resolve(
                 investigation, template, request, baseVariableValues);
-
-            return baseVariableValues;
         }
 
         /// <summary>

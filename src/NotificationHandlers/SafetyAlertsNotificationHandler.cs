@@ -127,8 +127,8 @@ public class SafetyAlertsNotificationHandler : IEntityTypeNotificationHandler
         var notificationTemplate = await _notificationTemplatesService.GetByTemplateIdAsync(request.TemplateId!.Value).ConfigureAwait(false)
             ?? throw new PermanentOrchestratorException($"No template found for template ID {request.TemplateId} of message ID {messageId}");
 
-        var (orgId, SafetyAlertId) = ParseContext(messageId, request);
-        var alert = await FetchAlertAsync(messageId, orgId, SafetyAlertId).ConfigureAwait(false);
+        var (orgId, safetyAlertId) = ParseContext(messageId, request);
+        var alert = await FetchAlertAsync(messageId, orgId, safetyAlertId).ConfigureAwait(false);
         // Recipients depend on the template as well as on the alert's site and ID, so the template
         // and alert must be loaded before this call.
         var recipientUsers = await _usersService.GetRecipientsWithDetailsAsync(messageId, orgId, request, notificationTemplate, alert.SiteId, alert.Id).ConfigureAwait(false);
@@ -304,14 +304,14 @@ public class SafetyAlertsNotificationHandler : IEntityTypeNotificationHandler
     private static string? ResolveContact(NotificationChannel channel, UserDbo user)
         => channel switch
         {
-            NotificationChannel.Email    => GetContact(user.Email),
+            NotificationChannel.Email    => NullIfBlank(user.Email),
             NotificationChannel.Whatsapp => JoinPhone(user.WhatsappCountryCode, user.WhatsappNumber),
             NotificationChannel.Sms      => JoinPhone(user.CountryCode, user.MobileNumber),
             _                           => null
         };
 
-    private static string? GetContact(string? contact)
-        => string.IsNullOrWhiteSpace(contact) ? null : contact;
+    private static string? NullIfBlank(string? value)
+        => string.IsNullOrWhiteSpace(value) ? null : value;
 
     /// <summary>
     /// Both parts must be non-blank. They are joined with no separator, so country code "+1" and
@@ -410,15 +410,15 @@ public class SafetyAlertsNotificationHandler : IEntityTypeNotificationHandler
     {
         // Both IDs are required. A missing key raises PermanentOrchestratorException, while a
         // value that is present but not numeric makes int.Parse throw FormatException instead.
-        var safetyAlertId = request.EntityContext.Get("alertId")
+        var alertIdRaw = request.EntityContext.Get("alertId")
             ?? throw new PermanentOrchestratorException(
                 $"Missing alertId in context for message ID {messageId}");
-        var alertId = int.Parse(safetyAlertId);
+        var alertId = int.Parse(alertIdRaw);
 
-        var orgStr = request.EntityContext.Get("orgId")
+        var orgIdRaw = request.EntityContext.Get("orgId")
             ?? throw new PermanentOrchestratorException(
                 $"Missing orgId in context for message ID {messageId}");
-        var orgId = int.Parse(orgStr);
+        var orgId = int.Parse(orgIdRaw);
 
         // The pair is returned in (org, alert) order even though alertId is read first.
         return (orgId, alertId);
