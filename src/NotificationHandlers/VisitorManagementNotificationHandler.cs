@@ -77,8 +77,7 @@ public class VisitorManagementNotificationHandler : IEntityTypeNotificationHandl
     /// </summary>
     public async Task<List<NotificationDispatcherRequestDto>> ProcessEventAsync(string messageId, NotificationEventDto request)
     {
-        var dispatchRequest = await HandleAsync(messageId, request).ConfigureAwait(false);
-        return dispatchRequest;
+        return await HandleAsync(messageId, request).ConfigureAwait(false);
     }
 
     private async Task<List<NotificationDispatcherRequestDto>> HandleAsync(string messageId, NotificationEventDto request)
@@ -124,7 +123,7 @@ public class VisitorManagementNotificationHandler : IEntityTypeNotificationHandl
         var viewLink = request.EntityContext.Get("viewLink") ?? string.Empty;
         var emailFooter = request.EntityContext.Get("emailFooter") ?? string.Empty;
 
-        var dispatchRequest = BuildPerRecipientDispatches(
+        return BuildPerRecipientDispatches(
             template,
             recipientUsers,
             visitor,
@@ -132,8 +131,6 @@ public class VisitorManagementNotificationHandler : IEntityTypeNotificationHandl
             viewLink,
             emailFooter,
             _notificationVariableResolver);
-
-        return dispatchRequest;
     }
 
     private static List<NotificationDispatcherRequestDto> BuildPerRecipientDispatches(
@@ -176,7 +173,7 @@ public class VisitorManagementNotificationHandler : IEntityTypeNotificationHandl
             // depends on the channel. WhatsApp uses the WhatsApp number and falls back to the
             // mobile number when that builds to null. SMS uses only the mobile number. Any other
             // channel yields null, so such a recipient is skipped.
-            string? dialingNumber = !string.IsNullOrWhiteSpace(recipientUser.DirectAddress) ? recipientUser.DirectAddress : template.Channel switch
+            string? address = !string.IsNullOrWhiteSpace(recipientUser.DirectAddress) ? recipientUser.DirectAddress : template.Channel switch
             {
                 Entities.Enums.NotificationChannel.Email => string.IsNullOrWhiteSpace(recipientUser.Email) ? null : recipientUser.Email,
                 Entities.Enums.NotificationChannel.Whatsapp => PhoneNumberHelper.BuildDialingNumber(recipientUser.WhatsappCountryCode, recipientUser.WhatsappNumber)
@@ -187,7 +184,7 @@ public class VisitorManagementNotificationHandler : IEntityTypeNotificationHandl
 
             // Recipients without a usable address are skipped silently, so the result can be empty
             // even though recipients were found.
-            if (string.IsNullOrWhiteSpace(dialingNumber))
+            if (string.IsNullOrWhiteSpace(address))
             {
                 continue;
             }
@@ -211,7 +208,7 @@ public class VisitorManagementNotificationHandler : IEntityTypeNotificationHandl
                 Version = template.Version,
                 Subject = TemplateTextRenderer.Replace(template.Subject, perRecipientVariables),
                 Variables = perRecipientVariables,
-                Recipients = new NotificationRecipientDto { ToRecipients = new List<string> { dialingNumber } },
+                Recipients = new NotificationRecipientDto { ToRecipients = new List<string> { address } },
                 AttachmentUrl = attachmentUrl,
                 AttachmentFilename = attachmentFilename
             });

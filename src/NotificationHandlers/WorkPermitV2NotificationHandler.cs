@@ -397,8 +397,8 @@ public class WorkPermitV2NotificationHandler : IEntityTypeNotificationHandler
             // case. Absent metadata or any other value, such as Sms, falls back to Email, so SMS
             // and WhatsApp templates are reached only through TemplateId.
             var channel = metadata is not null &&
-                          metadata.TryGetValue("notificationChannel", out var ch) &&
-                          string.Equals(ch, "Push", StringComparison.OrdinalIgnoreCase)
+                          metadata.TryGetValue("notificationChannel", out var channelName) &&
+                          string.Equals(channelName, "Push", StringComparison.OrdinalIgnoreCase)
                               ? NotificationChannel.Push
                               : NotificationChannel.Email;
             var template = await _notificationTemplatesService.GetByEventTypeAndChannelAsync(eventType, channel).ConfigureAwait(false);
