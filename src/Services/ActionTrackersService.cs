@@ -21,8 +21,7 @@ public class ActionTrackersService : IActionTrackersService
     /// </summary>
     public async Task<ActionTrackersDbo?> GetByIdAsync(int orgId, int actionTrackerId)
     {
-        var action = await _actionTrackersRepository.GetByIdAsync(orgId, actionTrackerId).ConfigureAwait(false);
-        return action;
+        return await _actionTrackersRepository.GetByIdAsync(orgId, actionTrackerId).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -31,7 +30,6 @@ public class ActionTrackersService : IActionTrackersService
     /// </summary>
     public async Task<List<string>> GetAssigneeEmailsByAlertIdAsync(int actionTrackerId)
     {
-        var assigneeEmails = await _actionTrackersRepository.GetAssigneeEmailsByAlertIdAsync(actionTrackerId).ConfigureAwait(false);
-        return assigneeEmails;
+        return await _actionTrackersRepository.GetAssigneeEmailsByAlertIdAsync(actionTrackerId).ConfigureAwait(false);
     }
 }

@@ -19,7 +19,6 @@ public class AuditV2Service : IAuditV2Service
 
     public async Task<AuditV2Dbo?> GetByIdAsync(int orgId, int auditId)
     {
-        var audit = await _auditV2Repository.GetByIdAsync(orgId, auditId).ConfigureAwait(false);
-        return audit;
+        return await _auditV2Repository.GetByIdAsync(orgId, auditId).ConfigureAwait(false);
     }
 }

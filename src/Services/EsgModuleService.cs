@@ -22,7 +22,6 @@ public class EsgModuleService : IEsgModuleService
     /// </summary>
     public async Task<EsgPurchaseDbo?> GetEsgPurchaseByIdAsync(int id)
     {
-        var esgPurchase = await _esgModuleRepository.GetEsgPurchaseByIdAsync(id).ConfigureAwait(false);
-        return esgPurchase;
+        return await _esgModuleRepository.GetEsgPurchaseByIdAsync(id).ConfigureAwait(false);
     }
 }

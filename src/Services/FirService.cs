@@ -21,7 +21,6 @@ public class FirService : IFirService
     /// </summary>
     public async Task<FirDbo?> GetByIdAsync(int orgId, int firId)
     {
-        var fir = await _firRepository.GetByIdAsync(orgId, firId).ConfigureAwait(false);
-        return fir;
+        return await _firRepository.GetByIdAsync(orgId, firId).ConfigureAwait(false);
     }
 }

@@ -22,7 +22,6 @@ public class InspectionV2Service : IInspectionV2Service
     /// </summary>
     public async Task<InspectionV2Dbo?> GetByIdAsync(int orgId, int inspectionId)
     {
-        var inspection = await _inspectionV2Repository.GetByIdAsync(orgId, inspectionId).ConfigureAwait(false);
-        return inspection;
+        return await _inspectionV2Repository.GetByIdAsync(orgId, inspectionId).ConfigureAwait(false);
     }
 }

@@ -22,7 +22,6 @@ public class InvestigationService : IInvestigationService
     /// </summary>
     public async Task<InvestigationDbo?> GetByIdAsync(int orgId, int investigationId)
     {
-        var investigation = await _investigationRepository.GetByIdAsync(orgId, investigationId).ConfigureAwait(false);
-        return investigation;
+        return await _investigationRepository.GetByIdAsync(orgId, investigationId).ConfigureAwait(false);
     }
 }

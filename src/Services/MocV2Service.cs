@@ -19,8 +19,7 @@ public class MocV2Service : IMocV2Service
 
     public async Task<MocV2Dbo?> GetByIdAsync(int orgId, int mocId)
     {
-        var moc = await _mocV2Repository.GetByIdAsync(orgId, mocId).ConfigureAwait(false);
-        return moc;
+        return await _mocV2Repository.GetByIdAsync(orgId, mocId).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -28,8 +27,7 @@ public class MocV2Service : IMocV2Service
     /// </summary>
     public async Task<string?> GetActionChecksAsync(int orgId, int mocId)
     {
-        var checks = await _mocV2Repository.GetActionChecksAsync(orgId, mocId).ConfigureAwait(false);
-        return checks;
+        return await _mocV2Repository.GetActionChecksAsync(orgId, mocId).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -38,7 +36,6 @@ public class MocV2Service : IMocV2Service
     /// </summary>
     public async Task<List<string>> GetDepartmentNamesAsync(int orgId, int mocId)
     {
-        var departments = await _mocV2Repository.GetDepartmentNamesAsync(orgId, mocId).ConfigureAwait(false);
-        return departments;
+        return await _mocV2Repository.GetDepartmentNamesAsync(orgId, mocId).ConfigureAwait(false);
     }
 }

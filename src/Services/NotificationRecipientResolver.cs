@@ -252,12 +252,12 @@ public class NotificationRecipientResolver : INotificationRecipientResolver
 
         // Returns no scopes, without a repository call, when no association type is missing or
         // when the module or record id is absent or not positive.
-        if (associationMissing.Count == 0 || moduleId <= 0 || entityId is not { } triggered || triggered <= 0)
+        if (associationMissing.Count == 0 || moduleId <= 0 || entityId is not { } triggeredRecordId || triggeredRecordId <= 0)
         {
             return [];
         }
 
-        return await _recordScopeRepository.GetAssociatedScopesAsync(orgId, moduleId, triggered, associationMissing)
+        return await _recordScopeRepository.GetAssociatedScopesAsync(orgId, moduleId, triggeredRecordId, associationMissing)
                                            .ConfigureAwait(false);
     }
 

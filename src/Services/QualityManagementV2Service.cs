@@ -22,7 +22,6 @@ public class QualityManagementV2Service : IQualityManagementV2Service
     /// </summary>
     public async Task<QualityManagementV2Dbo?> GetByIdAsync(int orgId, int qualityManagementId)
     {
-        var qualityManagement = await _qualityManagementV2Repository.GetByIdAsync(orgId, qualityManagementId).ConfigureAwait(false);
-        return qualityManagement;
+        return await _qualityManagementV2Repository.GetByIdAsync(orgId, qualityManagementId).ConfigureAwait(false);
     }
 }

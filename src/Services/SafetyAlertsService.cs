@@ -24,8 +24,7 @@ public class SafetyAlertsService : ISafetyAlertsService
     /// </summary>
     public async Task<SafetyAlertDbo?> GetByIdAsync(int orgId, int alertId)
     {
-        var result = await _safetyAlertsRepository.GetByIdAsync(orgId, alertId).ConfigureAwait(false);
-        return result;
+        return await _safetyAlertsRepository.GetByIdAsync(orgId, alertId).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -33,7 +32,6 @@ public class SafetyAlertsService : ISafetyAlertsService
     /// </summary>
     public async Task<List<string?>> GetAssigneeEmailsByAlertIdAsync(int alertId)
     {
-        var result = await _safetyAlertsRepository.GetAssigneeEmailsByAlertIdAsync(alertId).ConfigureAwait(false);
-        return result;
+        return await _safetyAlertsRepository.GetAssigneeEmailsByAlertIdAsync(alertId).ConfigureAwait(false);
     }
 }

@@ -23,7 +23,6 @@ public class SafetyKaizenV2Service: ISafetyKaizenV2Service
     /// </summary>
     public async Task<SafetyKaizenV2Dbo?> GetByIdAsync(int orgId, int safetyKaizenV2Id)
     {
-        var result = await _safetyKaizenV2Repository.GetByIdAsync(orgId, safetyKaizenV2Id).ConfigureAwait(false);
-        return result;
+        return await _safetyKaizenV2Repository.GetByIdAsync(orgId, safetyKaizenV2Id).ConfigureAwait(false);
     }
 }

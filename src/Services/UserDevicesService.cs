@@ -14,8 +14,7 @@ namespace TELMEVO.Notification.Orchestrator.Services
         public async Task<List<UserDeviceDbo>> GetActiveDevicesByUserIdsAsync(List<int> userIds)
         {
             // Does no preference filtering, unlike the method below.
-            var devices = await userDevicesRepository.GetActiveDevicesByUserIdsAsync(userIds).ConfigureAwait(false);
-            return devices;
+            return await userDevicesRepository.GetActiveDevicesByUserIdsAsync(userIds).ConfigureAwait(false);
         }
 
         public async Task<List<UserDeviceDbo>> GetActiveDevicesForNotificationAsync(List<int> userIds, int orgId, int? acmModuleId)
@@ -45,8 +44,7 @@ namespace TELMEVO.Notification.Orchestrator.Services
                 return [];
             }
 
-            var devices = await userDevicesRepository.GetActiveDevicesByUserIdsAsync(allowedUserIds).ConfigureAwait(false);
-            return devices;
+            return await userDevicesRepository.GetActiveDevicesByUserIdsAsync(allowedUserIds).ConfigureAwait(false);
         }
     }
 }
