@@ -31,7 +31,7 @@ public class QualityManagementV2Repository : IQualityManagementV2Repository
             .Where(q => q.Id == qualityManagementId && q.OrganisationId == orgId && q.Status == RecordStatus.Active)
             .Include(q => q.CreatedByUser)
             .Include(q => q.Organisation)
-                .ThenInclude(o => o!.Timezone)
+                .ThenInclude(o => o.Timezone)
             .Include(q => q.Site)
             .Include(q => q.Category)
             .FirstOrDefaultAsync()

@@ -27,15 +27,12 @@ namespace TELMEVO.Notification.Orchestrator.Repositories
             }
             // The UserId null test comes before the cast, so the cast only applies to rows that
             // have a user. Contains on the list becomes an IN filter in SQL.
-            var result = await _databaseContext.UserDevices
+            return await _databaseContext.UserDevices
             .Where(d => d.UserId != null
                       && userIds.Contains((int)d.UserId)
                       && d.Status == true
                       && d.EndPoint != null && d.EndPoint != string.Empty)
             .ToListAsync().ConfigureAwait(false);
-
-
-            return result;
         }
     }
 }

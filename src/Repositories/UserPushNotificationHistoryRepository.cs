@@ -29,7 +29,7 @@ namespace TELMEVO.Notification.Orchestrator.Repositories
             // Rows are read without tracking because only user ids are needed. For example, user 7
             // with a status-1 row created after since for the same module, type and reference
             // comes back once, even if it has several such rows.
-            var userIsWithNotificationSend = await _databaseContext.UserPushNotificationHistory
+            var notifiedUserIds = await _databaseContext.UserPushNotificationHistory
             .AsNoTracking()
             .Where(h => userIds.Contains(h.UserId)
                   && h.Status == 1
@@ -44,7 +44,7 @@ namespace TELMEVO.Notification.Orchestrator.Repositories
 
             // The distinct ids are copied into a set so callers can test membership directly.
             var result = new HashSet<int>();
-            foreach (var id in userIsWithNotificationSend)
+            foreach (var id in notifiedUserIds)
             {
                 result.Add(id);
             }
@@ -68,9 +68,9 @@ namespace TELMEVO.Notification.Orchestrator.Repositories
                 // If saving fails, detaching each row stops the shared context from keeping them
                 // as Added and writing them again on its next save. The original exception is then
                 // rethrown.
-                foreach (var e in rows)
+                foreach (var row in rows)
                 {
-                    _databaseContext.Entry(e).State = EntityState.Detached;
+                    _databaseContext.Entry(row).State = EntityState.Detached;
                 }
                 throw;
             }
