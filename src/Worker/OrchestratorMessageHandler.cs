@@ -65,7 +65,7 @@ public class OrchestratorMessageHandler : IHandler
             // which are disposed once the message is handled.
             using (var scope = _scopeFactory.CreateScope())
             {
-                var orchestrator = scope.ServiceProvider.GetRequiredService<IEventRouter>();
+                var eventRouter = scope.ServiceProvider.GetRequiredService<IEventRouter>();
                 // A body holding only the JSON literal null yields null and is treated as
                 // permanent, so it skips retries. Malformed JSON throws a Newtonsoft exception
                 // instead, which takes the retry path below.
@@ -74,7 +74,7 @@ public class OrchestratorMessageHandler : IHandler
                     ?? throw new PermanentOrchestratorException("Invalid raw event JSON payload");
                 // HandleMessage is synchronous, so it blocks on the router task. Finish is reached
                 // only if routing completes without throwing.
-                orchestrator.ExecuteAsync(message.Id, notificationEvent).GetAwaiter().GetResult();
+                eventRouter.ExecuteAsync(message.Id, notificationEvent).GetAwaiter().GetResult();
                 message.Finish();
             }
         }
@@ -154,9 +154,9 @@ public class OrchestratorMessageHandler : IHandler
             _logger.Information("Sent message ID " + message.Id + " to DLQ");
             message.Finish();
         }
-        catch (Exception ex1)
+        catch (Exception dlqException)
         {
-            _logger.Fatal("Unexpected error occurred: " + ex1.Message, ex1);
+            _logger.Fatal("Unexpected error occurred: " + dlqException.Message, dlqException);
             throw;
         }
     }
