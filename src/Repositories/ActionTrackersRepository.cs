@@ -46,7 +46,7 @@ public class ActionTrackersRepository : IActionTrackersRepository
     }
 
     /// <summary>Resolves every assignee of an Action Tracker to the email address their notification should be sent to.</summary>
-    public async Task<List<string>> GetAssigneeEmailsByAlertIdAsync(int actionTrackerId)
+    public async Task<List<string>> GetAssigneeEmailsByActionTrackerIdAsync(int actionTrackerId)
     {
         // Only active assignment rows are considered. The inner join drops assignees whose user id
         // matches no user, and null e-mail addresses are filtered out before Distinct, so a user

@@ -25,11 +25,11 @@ public class ActionTrackersService : IActionTrackersService
     }
 
     /// <summary>
-    /// Despite the method name, the argument passed is the action tracker ID. No organization ID is
-    /// involved, and the email list is returned exactly as the repository builds it.
+    /// No organization ID is involved, and the email list is returned exactly as the repository
+    /// builds it.
     /// </summary>
-    public async Task<List<string>> GetAssigneeEmailsByAlertIdAsync(int actionTrackerId)
+    public async Task<List<string>> GetAssigneeEmailsByActionTrackerIdAsync(int actionTrackerId)
     {
-        return await _actionTrackersRepository.GetAssigneeEmailsByAlertIdAsync(actionTrackerId).ConfigureAwait(false);
+        return await _actionTrackersRepository.GetAssigneeEmailsByActionTrackerIdAsync(actionTrackerId).ConfigureAwait(false);
     }
 }

@@ -9,6 +9,6 @@ namespace TELMEVO.Notification.Orchestrator.Repositories.Interfaces
     public interface IActionTrackersRepository
     {
         Task<ActionTrackersDbo> GetByIdAsync(int orgId, int actionTrackerId);
-        Task<List<string>> GetAssigneeEmailsByAlertIdAsync(int actionTrackerId);
+        Task<List<string>> GetAssigneeEmailsByActionTrackerIdAsync(int actionTrackerId);
     }
 }

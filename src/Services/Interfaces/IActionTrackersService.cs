@@ -9,6 +9,6 @@ namespace TELMEVO.Notification.Orchestrator.Services.Interfaces
     public interface IActionTrackersService
     {
         Task<ActionTrackersDbo> GetByIdAsync(int orgId, int actionTrackerId);
-        Task<List<string>> GetAssigneeEmailsByAlertIdAsync(int actionTrackerId);
+        Task<List<string>> GetAssigneeEmailsByActionTrackerIdAsync(int actionTrackerId);
     }
 }
